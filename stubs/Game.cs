@@ -239,7 +239,7 @@ namespace RoR2
         public float cooldownRemaining;
         private int step;
         private float sinceStep;
-        private EntityStateMachine Machine => gameObject.components.OfType<EntityStateMachine>().FirstOrDefault(m => m.customName == skillDef.activationStateMachineName);
+        private EntityStateMachine Machine => EntityStateMachine.FindByCustomName(gameObject, skillDef.activationStateMachineName);
         public bool ExecuteIfReady()
         {
             EntityStateMachine machine = Machine;
@@ -336,6 +336,8 @@ namespace EntityStates
         void Awake() { state = new Idle { outer = this }; state.OnEnter(); }
         public void SetNextState(EntityState newState) { nextState = newState; }
         public void SetNextStateToMain() => SetNextState((EntityState)Activator.CreateInstance(mainStateType.stateType));
+        public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) =>
+            gameObject.components.OfType<EntityStateMachine>().FirstOrDefault(m => m.customName == customName);
         public bool IsInMainState() => nextState == null && state.GetType() == mainStateType.stateType;
         void FixedUpdate()
         {
