@@ -23,7 +23,7 @@ namespace RoR2
     public enum DamageTypeExtended : uint { Generic = 0 }
     public enum DamageSource { NoneSpecified, Primary, Secondary, Utility, Special }
     public struct ProcChainMask { }
-    public struct Wave { public float amplitude, frequency, cycleOffset; }
+    public struct Wave { public float amplitude, frequency; }
     public struct DamageTypeCombo
     {
         public DamageType damageType; public DamageTypeExtended damageTypeExtended; public DamageSource damageSource;
@@ -82,7 +82,6 @@ namespace RoR2
         public float armor { get; private set; }
         public float attackSpeed { get; private set; }
         public float moveSpeed { get; private set; }
-        public float regen { get; private set; }
         public float crit { get; private set; }
         public Vector3 corePosition => transform.position;
         private Dictionary<BuffIndex, int> buffs;
@@ -98,7 +97,7 @@ namespace RoR2
         {
             self.maxHealth = self.baseMaxHealth + self.levelMaxHealth * (self.level - 1f);
             self.damage = self.baseDamage + self.levelDamage * (self.level - 1f);
-            self.armor = self.baseArmor; self.regen = self.baseRegen; self.crit = self.baseCrit;
+            self.armor = self.baseArmor; self.crit = self.baseCrit;
             self.attackSpeed = self.baseAttackSpeed; self.moveSpeed = self.baseMoveSpeed;
         });
         public int GetBuffCount(BuffDef buff) => buff && buffs.TryGetValue(buff.buffIndex, out int n) ? n : 0;
@@ -187,7 +186,7 @@ namespace RoR2
 
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle }
+        public enum SortMode { None, Angle }
         public CharacterBody viewer;
         public Vector3 searchOrigin, searchDirection;
         public float maxDistanceFilter, maxAngleFilter;
@@ -200,7 +199,7 @@ namespace RoR2
             candidates = Stubs.Host.Live.Select(g => g.GetComponent<HurtBox>())
                 .Where(h => h && h.healthComponent.alive && teamMaskFilter.HasTeam(h.GetComponent<TeamComponent>().teamIndex)
                     && Vector3.Distance(h.transform.position, searchOrigin) <= maxDistanceFilter && Angle(h) <= maxAngleFilter)
-                .OrderBy(h => sortMode == SortMode.Angle ? Angle(h) : sortMode == SortMode.Distance ? Vector3.Distance(h.transform.position, searchOrigin) : 0f)
+                .OrderBy(h => sortMode == SortMode.Angle ? Angle(h) : 0f)
                 .ToList();
         }
         private float Angle(HurtBox h) => Vector3.Angle(searchDirection, h.transform.position - searchOrigin);
@@ -307,8 +306,8 @@ namespace RoR2.Skills
     public class SteppedSkillDef : SkillDef
     {
         public interface IStepSetter { void SetStep(int i); }
-        public int stepCount = 2;
-        public float stepGraceDuration = 0.1f;
+        public int stepCount;
+        public float stepGraceDuration;
     }
     public class SkillFamily : ScriptableObject
     {
@@ -319,7 +318,7 @@ namespace RoR2.Skills
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Death }
     public struct SerializableEntityStateType
     {
         public Type stateType;

@@ -219,7 +219,7 @@ namespace Tests
 
             Host.Live.Clear();
             conquest = Conquest();
-            remote = Host.Spawn(conquest.gameObject, new Vector3(2f, 0f, 10f), new Vector3(1f, 0f, 0f), TeamIndex.Player);
+            remote = Host.Spawn(ContentAddition.Survivors[0].bodyPrefab, new Vector3(2f, 0f, 10f), new Vector3(1f, 0f, 0f), TeamIndex.Player);
             enemy = Enemy(new Vector3(0f, 0f, 10f)).healthComponent;
             Weapon(remote).hasAuthority = false;
             Host.Step();
