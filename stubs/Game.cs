@@ -332,9 +332,10 @@ namespace EntityStates
         public bool hasAuthority = true;
         public EntityState state { get; private set; }
         private EntityState nextState;
-        void Awake() { state = new Idle { outer = this }; state.OnEnter(); }
+        void Awake() { state = MainState(); state.outer = this; state.OnEnter(); }
         public void SetNextState(EntityState newState) { nextState = newState; }
-        public void SetNextStateToMain() => SetNextState((EntityState)Activator.CreateInstance(mainStateType.stateType));
+        public void SetNextStateToMain() => SetNextState(MainState());
+        private EntityState MainState() => (EntityState)Activator.CreateInstance(mainStateType.stateType);
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName) =>
             gameObject.components.OfType<EntityStateMachine>().FirstOrDefault(m => m.customName == customName);
         public bool IsInMainState() => nextState == null && state.GetType() == mainStateType.stateType;

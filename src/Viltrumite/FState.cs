@@ -37,7 +37,7 @@ namespace Viltrumite
         {
             if (!NetworkServer.active) return;
             HashSet<HealthComponent> hit = once ?? new HashSet<HealthComponent>();
-            foreach (HurtBox hurtBox in Enemies(center, radius).ToList())
+            foreach (HurtBox hurtBox in Enemies(center, radius))
             {
                 HealthComponent hc = hurtBox.healthComponent;
                 if (!hit.Add(hc)) continue;
