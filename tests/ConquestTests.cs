@@ -80,6 +80,10 @@ namespace Tests
             Assert.Equal(15, conquest.GetBuffCount(bloodlust));
             Host.Run(1.6f);
             Assert.Equal(14, conquest.GetBuffCount(bloodlust));
+            // A hit mid-drain restarts the full 8s idle wait before the next stack drops.
+            Hit(enemy, conquest, 100f);
+            Host.Run(8.9f);
+            Assert.Equal(14, conquest.GetBuffCount(bloodlust));
         }
 
         [Fact]

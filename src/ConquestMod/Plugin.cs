@@ -120,7 +120,7 @@ namespace ConquestMod
         void Start() { body = GetComponent<RoR2.CharacterBody>(); }
         public void Dealt(float dmg)
         {
-            idle = 0f;
+            idle = 0f; drain = 0f;
             acc += dmg;
             // The remainder carries over; e.g. 2500 damage gives 2 stacks and leaves 500. Damage
             // above the 15-stack cap is still consumed.
