@@ -3,7 +3,8 @@ using UnityEngine;
 using Viltrumite;
 
 namespace ConquestMod
-{// brief recovery to standing, then back to main
+{
+    // brief recovery to standing, then back to main
     public class Advance3 : FState
     {
         private const float Dur = 0.4f;

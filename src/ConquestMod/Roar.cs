@@ -2,7 +2,8 @@ using EntityStates;
 using Viltrumite;
 
 namespace ConquestMod
-{// Opens Mercy Hunt at peak of the animation.
+{
+    // Opens No Mercy at the peak of the animation.
     public class Roar : FState
     {
         private const float Dur = 0.8f;
