@@ -54,13 +54,13 @@ namespace ConquestMod
             // Hitbox tracks the sweep ahead of the body, with knockback out to the side
             Area(characterBody.corePosition + dir * 1.2f, 2.4f, 2f, DamageSource.Utility, 0f, default, null, once, hb =>
                 {
-                    Vector3 from = Vector3.Cross(Vector3.up, dir);
+                    Vector3 side = Vector3.Cross(Vector3.up, dir);
                     // Flip the side axis toward the target so it is thrown clear of the path.
-                    if (Vector3.Dot(hb.transform.position - characterBody.corePosition, from) < 0f)
+                    if (Vector3.Dot(hb.transform.position - characterBody.corePosition, side) < 0f)
                     {
-                        from = -from;
+                        side = -side;
                     }
-                    return (from + dir * 0.5f + Vector3.up * 0.4f).normalized * 2500f;
+                    return (side + dir * 0.5f + Vector3.up * 0.4f).normalized * 2500f;
                 });
             // The impact sound repeats at most every 0.25 s.
             if (fixedAge >= hitSoundCd && Near(characterBody.corePosition + dir * 1.2f, 2.4f))

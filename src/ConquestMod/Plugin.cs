@@ -39,11 +39,11 @@ namespace ConquestMod
             NoMercy = Fighter.Buff("ConquestNoMercy", new UnityEngine.Color(1f, 0.3f, 0.1f), false, false, Icons.Fireball());
 
             f.Passive("Bloodlust", "Every <style=cIsDamage>1000 damage</style> dealt grants a stack (max 15): <style=cIsDamage>+2% attack speed</style> and <style=cIsHealing>+1% damage reduction</style> each. After <style=cIsUtility>8s</style> without dealing damage, stacks drain one per second.");
-            var s0 = f.Skill<RoR2.Skills.SteppedSkillDef>("PRIMARY", "Savage Beatdown", "Brutal 3-hit combo for <style=cIsDamage>200%</style>, <style=cIsDamage>250%</style> and <style=cIsDamage>350% damage</style>. The third hit strikes a small area and deals <style=cIsDamage>+50% damage</style> to enemies below 25% health.", typeof(Beatdown), "Weapon", 0f, EntityStates.InterruptPriority.Any, Icons.Slashes());
+            var beatdown = f.Skill<RoR2.Skills.SteppedSkillDef>("PRIMARY", "Savage Beatdown", "Brutal 3-hit combo for <style=cIsDamage>200%</style>, <style=cIsDamage>250%</style> and <style=cIsDamage>350% damage</style>. The third hit strikes a small area and deals <style=cIsDamage>+50% damage</style> to enemies below 25% health.", typeof(Beatdown), "Weapon", 0f, EntityStates.InterruptPriority.Any, Icons.Slashes());
             // Must match the three entries of Beatdown's Coef and Dur arrays, which are indexed by
             // step.
-            s0.stepCount = 3;
-            s0.stepGraceDuration = 0.6f;
+            beatdown.stepCount = 3;
+            beatdown.stepGraceDuration = 0.6f;
             f.Skill<RoR2.Skills.SkillDef>("SECONDARY", "Bonebreaker", "<style=cIsDamage>Stunning</style>. Leap up to 18m at the enemy in your crosshair (flying ones too), grab it and crush it for <style=cIsDamage>500% damage</style>, or <style=cIsDamage>750%</style> if it is below 30% health. Bosses don't take the bonus.", typeof(Bonebreaker), "Weapon", 6f, EntityStates.InterruptPriority.Skill, Icons.Fireball());
             f.Skill<RoR2.Skills.SkillDef>("UTILITY", "Unstoppable Advance", "Charge forward, shoving enemies aside for <style=cIsDamage>200% damage</style>. Gain <style=cIsHealing>+50 armor</style> and knockback immunity for <style=cIsUtility>3s</style>.", typeof(Advance1), "Body", 8f, EntityStates.InterruptPriority.Skill, Icons.Dash());
             f.Skill<RoR2.Skills.SkillDef>("SPECIAL", "No Mercy", "Roar, then for <style=cIsUtility>6s</style> gain <style=cIsDamage>+50% attack speed</style>, <style=cIsDamage>+25% damage</style> and <style=cIsHealing>20% lifesteal</style>. Kills extend it by <style=cIsUtility>0.5s</style> (up to +3s).", typeof(Roar), "Weapon", 18f, EntityStates.InterruptPriority.Skill, Icons.Shockwave());

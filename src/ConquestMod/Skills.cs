@@ -82,7 +82,7 @@ namespace ConquestMod
             // Grab and crush scale with attack speed, but the leap does not.
             grabDur = GrabDur / attackSpeedStat;
             crushDur = CrushDur / attackSpeedStat;
-            StartAimMode(0.5f + grabDur + crushDur + 0.3f, true);
+            StartAimMode(MaxLeap + grabDur + crushDur + 0.3f, true);
             // target = enemy under the crosshair (flying ones too); authority picks, others mirror
             if (isAuthority)
             {
