@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.Networking;
 using EntityStates;
 using System.Linq;
-using static Viltrumite.WinAudio;
 
 namespace ConquestMod
 {
